@@ -213,7 +213,7 @@ namespace NormeLix.Utils
         /// Missing key data raises DataLostException to the caller after the files are written. The
         /// countries file path is not returned.
         /// </summary>
-        public static async Task<(bool, string, string, bool)> BackupSettings(string ip, CancellationToken cancel)
+        public static async Task<(bool result, string extPath, string intPath, bool invalidVersion)> BackupSettings(string ip, CancellationToken cancel)
         {
             // Placeholder tag for the error log in case the call fails before the serial number is
             // read.
@@ -352,7 +352,7 @@ namespace NormeLix.Utils
         /// parse error returns (false, null, null). The tuple is ordered internal then external,
         /// the reverse of the path order in BackupSettings.
         /// </summary>
-        public static async Task<(bool, InternalConfig?, ExternalConfig?)> RestoreSettings(string pathNoExt, CancellationToken cancelToken)
+        public static async Task<(bool valid, InternalConfig? internalCfg, ExternalConfig? externalCfg)> RestoreSettings(string pathNoExt, CancellationToken cancelToken)
         {
             ExternalConfig? extonfig = null;
             InternalConfig? intCfg = null;

@@ -1,0 +1,12 @@
+using NormeLix.Utils;
+
+namespace NormeLix
+{
+    public partial class MainWindow : WindowBase
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
