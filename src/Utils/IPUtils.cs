@@ -84,10 +84,11 @@ namespace NormeLix.Utils
         /// </summary>
         public static async Task<bool> RebootInUpdateMode(string ip, CancellationToken cancel)
         {
+            Channel? grpcChannel = null;
             try
             {
                 Logger.I($"GRPC run software update to {ip}:{50051}", nameof(RebootInUpdateMode));
-                var grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
+                grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
                 // One start time is captured, so the 3 s connect deadline and the 120 s stream
                 // deadline both count from this moment, not from when the stream opens.
                 DateTime timeout = DateTime.UtcNow;
@@ -130,6 +131,7 @@ namespace NormeLix.Utils
                 Logger.I($"GRPC Reboot sent to {ip}:{50051} {grpcChannel.State}", nameof(RebootInUpdateMode));
               
                 await grpcChannel.ShutdownAsync();
+                grpcChannel = null;
                 return true;
             }
             catch (RpcException rex)
@@ -149,6 +151,13 @@ namespace NormeLix.Utils
             {
                 Logger.E("GRPC reboot ex " + ip, ex);
             }
+            finally
+            {
+                if (grpcChannel != null)
+                {
+                    await grpcChannel.ShutdownAsync();
+                }
+            }
 
             // Reached only after a non-gRPC exception, which has already been logged.
             return false;
@@ -162,9 +171,10 @@ namespace NormeLix.Utils
         public static async Task<bool> GrpcPingTest(string ip, CancellationToken cancel)
         {
             bool testOk = false;
+            Channel? grpcChannel = null;
             try
             {
-                var grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
+                grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
                 DateTime timeout = DateTime.UtcNow;
                 await grpcChannel.ConnectAsync(timeout.AddSeconds(GRPC_TIMEOUT_S));
                 if (grpcChannel.State == ChannelState.Ready)
@@ -203,6 +213,13 @@ namespace NormeLix.Utils
             {
                 Logger.E("GRPC pinging test to " + ip, ex, nameof(GrpcPingTest));
             }
+            finally
+            {
+                if (grpcChannel != null)
+                {
+                    await grpcChannel.ShutdownAsync();
+                }
+            }
 
             return testOk;
         }
@@ -218,11 +235,12 @@ namespace NormeLix.Utils
             // Placeholder tag for the error log in case the call fails before the serial number is
             // read.
             string type = "xxx";
+            Channel? grpcChannel = null;
             try
             {
                 
                 Logger.I($"GRPC backupping settings from {ip}:{50051}", nameof(BackupSettings));
-                var grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
+                grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
                 DateTime timeout = DateTime.UtcNow;
                 await grpcChannel.ConnectAsync(timeout.AddSeconds(GRPC_TIMEOUT_S));
                 if (grpcChannel.State != ChannelState.Ready)
@@ -242,7 +260,7 @@ namespace NormeLix.Utils
                 // while "1.9.4" is rejected. A string that System.Version can't parse throws and
                 // ends in the general catch.
                 var fwV = new System.Version(info.VersionFw.Replace(":", ""));
-                if (fwV < new System.Version("2.0.0"))
+                if (fwV < new System.Version("2.0"))
                 {
                     Logger.E("GRPC invalid version " + info.VersionFw);
                     return (false, "", "", true);
@@ -276,7 +294,7 @@ namespace NormeLix.Utils
                 // All three files share one timestamp-plus-tag base name and differ only by
                 // extension (.ext, .int, .cs). RestoreSettings relies on this by appending .ext
                 // and .int to that base.
-                string dt = DateTime.Now.ToString("yyyyyMMddhhmmss");
+                string dt = DateTime.Now.ToString("yyyyyMMddHHmmss");
                 string resultExt = Path.Combine(localAppResourcesCalib, dt+ type +  ".ext" );
                 string resultInt = Path.Combine(localAppResourcesCalib, dt+type+ ".int");
                 string resultSettings = Path.Combine(localAppResourcesCalib, dt + type + ".cs");
@@ -344,6 +362,13 @@ namespace NormeLix.Utils
                 Logger.E("GRPC backup error " + ip + " " + type, ex);
                 return (false, "", "", false);
             }
+            finally
+            {
+                if (grpcChannel != null)
+                {
+                    await grpcChannel.ShutdownAsync();
+                }
+            }
         }
 
         /// <summary>
@@ -393,11 +418,12 @@ namespace NormeLix.Utils
         private static List<string> GetCurrentRsdsdsNDISIPs()
         {
             var result = new List<string>();
-            var interfaces = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            ManagementObjectCollection col = interfaces.GetInstances();
+            using var interfaces = new ManagementClass("Win32_NetworkAdapterConfiguration");
+            using ManagementObjectCollection col = interfaces.GetInstances();
 
             foreach (ManagementObject adapter in col)
             {
+                using var adapterObject = adapter;
                 if ((bool)adapter["IPEnabled"] == true)
                 {
                     string? caption = adapter["Caption"]?.ToString();
@@ -430,6 +456,7 @@ namespace NormeLix.Utils
             Logger.W("GRPC fine not found, going old...");
             foreach (ManagementObject adapter in col)
             {
+                using var adapterObject = adapter;
                 if ((bool)adapter["IPEnabled"] == true)
                 {
                     string? caption = adapter["Caption"]?.ToString();
@@ -594,9 +621,10 @@ namespace NormeLix.Utils
         /// </summary>
         public static async Task<bool> SdkPingForBlockingGUI(string ip, CancellationToken cancel)
         {
+            Channel? grpcChannel = null;
             try
             {
-                var grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
+                grpcChannel = new Channel(ip, 50051, ChannelCredentials.Insecure);
                 DateTime timeout = DateTime.UtcNow;
                 await grpcChannel.ConnectAsync(timeout.AddSeconds(GRPC_TIMEOUT_S));
                 if (grpcChannel.State == ChannelState.Ready)
@@ -615,11 +643,19 @@ namespace NormeLix.Utils
                 }
 
                 await grpcChannel.ShutdownAsync();
+                grpcChannel = null;
                 return true;
             }
             catch (System.Exception ex)
             {
                 Logger.E("GRPC SDK ping to " + ip, ex);
+            }
+            finally
+            {
+                if (grpcChannel != null)
+                {
+                    await grpcChannel.ShutdownAsync();
+                }
             }
 
             return false;

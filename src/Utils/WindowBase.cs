@@ -19,7 +19,7 @@ namespace NormeLix.Utils
 
         void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            (this.DataContext as BaseViewModel).ViewLoaded();
+            (this.DataContext as BaseViewModel)?.ViewLoaded();
         }
 
         /// <summary>

@@ -431,7 +431,7 @@ namespace NormeLix.ViewModels
                         SetState(e_UpdaterState.Uploaded, backupExtWarnText);
                         return;
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not UpdateFileException)
                     {
                         Logger.E(ex, $"LoopWait generic");
                         await Task.Delay(1000);
@@ -575,6 +575,7 @@ namespace NormeLix.ViewModels
                     using (var httpClient = new HttpClient())
                     {
                         var timeout = 200;
+                        httpClient.Timeout = TimeSpan.FromSeconds(timeout);
                         Logger.I($"UpTask.Starting http uploaded with timeout {timeout}s");
                         using (var content = new MultipartFormDataContent())
                         {

@@ -1,4 +1,6 @@
+using System.Reflection;
 using Device;
+using Grpc.Core;
 using NormeLix.Utils;
 using NormeLix.Utils.Exceptions;
 using sw.j1grpc;
@@ -43,6 +45,20 @@ namespace NormeLix.Tests
             return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The channels that Grpc.Core still holds open: each one stays registered until it is shut
+        /// down.
+        /// </summary>
+        static int OpenChannels()
+        {
+            var channels = (HashSet<Channel>)typeof(GrpcEnvironment)
+                .GetField("registeredChannels", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+            lock (channels)
+            {
+                return channels.Count;
+            }
+        }
+
         public async Task DisposeAsync()
         {
             await _Device.StopAsync();
@@ -55,7 +71,9 @@ namespace NormeLix.Tests
             Assert.True(await IPUtils.GrpcPingTest(Ip, CancellationToken.None));
 
             await _Device.StopAsync();
+            var open = OpenChannels();
             Assert.False(await IPUtils.GrpcPingTest(Ip, CancellationToken.None));
+            Assert.Equal(open, OpenChannels());
         }
 
         [Fact]
@@ -65,7 +83,9 @@ namespace NormeLix.Tests
             Assert.Equal(0, Assert.Single(_Device.Pings).Mode);
 
             await _Device.StopAsync();
+            var open = OpenChannels();
             Assert.False(await IPUtils.SdkPingForBlockingGUI(Ip, CancellationToken.None));
+            Assert.Equal(open, OpenChannels());
         }
 
         [Fact]
@@ -91,6 +111,10 @@ namespace NormeLix.Tests
             Assert.False(backup.result);
             Assert.True(backup.invalidVersion);
             Assert.False(Directory.Exists(BackupFolder));
+
+            // A release with only major and minor parts is 2.0 itself, not older.
+            _Device.FirmwareVersion = "v2.0";
+            Assert.True((await IPUtils.BackupSettings(Ip, CancellationToken.None)).result);
         }
 
         [Fact]
