@@ -41,7 +41,7 @@ namespace NormeLix.Utils
         {
             try
             {
-                List<string> allIPs = GetCurrentRsdsdsNDISIPs();
+                List<string> allIPs = GetCurrentRNDISIPs();
 
                 foreach (string ip in allIPs)
                 {
@@ -59,13 +59,13 @@ namespace NormeLix.Utils
 
                     // Null only when the address has fewer than four dot-separated parts, in which
                     // case the next adapter's address is tried.
-                    string? j1p = RNDISIPtoJ1IP(ip);
-                    if (string.IsNullOrEmpty(j1p))
+                    string? j1Ip = RNDISIPtoJ1IP(ip);
+                    if (string.IsNullOrEmpty(j1Ip))
                     {
                         continue;
                     }
 
-                    return j1p;
+                    return j1Ip;
                 }
 
                 return null;
@@ -234,7 +234,7 @@ namespace NormeLix.Utils
         {
             // Placeholder tag for the error log in case the call fails before the serial number is
             // read.
-            string type = "xxx";
+            string serialTag = "xxx";
             Channel? grpcChannel = null;
             try
             {
@@ -253,9 +253,9 @@ namespace NormeLix.Utils
                 // Firmware info is fetched first, so the version gate runs before any
                 // configuration is read.
                 ModelDetails details = await analyzer.InfoServiceModelGetAsync(new Empty());
-                SdkSysInfo info = SkdInfoVersionGet(details);
+                SdkSysInfo info = SdkInfoVersionGet(details);
 
-                // SkdInfoVersionGet has already removed the leading v and turned rc into a dot,
+                // SdkInfoVersionGet has already removed the leading v and turned rc into a dot,
                 // and here colons are stripped. For example, "v2.1rc3" becomes 2.1.3 and passes,
                 // while "1.9.4" is rejected. A string that System.Version can't parse throws and
                 // ends in the general catch.
@@ -270,59 +270,59 @@ namespace NormeLix.Utils
 
                 // Example: serial 123 with board serial 45 gives the tag "_SN123_BOARD45", which
                 // becomes part of every backup file name.
-                type = "_SN" + data.Serialnumber;
-                Logger.I($"GRPC backupping extCfg from {ip}:{50051} {grpcChannel.State} {type}", nameof(BackupSettings));
+                serialTag = "_SN" + data.Serialnumber;
+                Logger.I($"GRPC backupping extCfg from {ip}:{50051} {grpcChannel.State} {serialTag}", nameof(BackupSettings));
                 
                 var dataInt = await analyzer.InternalConfigGetAsync(new Empty());
                 if (!string.IsNullOrWhiteSpace(dataInt.Serialnumberboard))
                 {
-                    type += "_BOARD" + dataInt.Serialnumberboard ;
+                    serialTag += "_BOARD" + dataInt.Serialnumberboard ;
                 }
 
-                Logger.I($"GRPC backupping intCfg from {ip}:{50051} {grpcChannel.State} {type}", nameof(BackupSettings));
+                Logger.I($"GRPC backupping intCfg from {ip}:{50051} {grpcChannel.State} {serialTag}", nameof(BackupSettings));
                 var countries = await analyzer.CountriesSettingsGetAsync(new Empty());
-                Logger.I($"GRPC backupping countries settings from {ip}:{50051} {grpcChannel.State} {type}", nameof(BackupSettings));
+                Logger.I($"GRPC backupping countries settings from {ip}:{50051} {grpcChannel.State} {serialTag}", nameof(BackupSettings));
 
                 // Backups go under the user's roaming application data folder in NormeLix\Backup,
                 // which is created on first use.
-                string localAppResourcesCalib = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NormeLix", "Backup");
-                if (!Directory.Exists(localAppResourcesCalib))
+                string backupFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NormeLix", "Backup");
+                if (!Directory.Exists(backupFolder))
                 {
-                    Directory.CreateDirectory(localAppResourcesCalib);
+                    Directory.CreateDirectory(backupFolder);
                 }
 
                 // All three files share one timestamp-plus-tag base name and differ only by
                 // extension (.ext, .int, .cs). RestoreSettings relies on this by appending .ext
                 // and .int to that base.
                 string dt = DateTime.Now.ToString("yyyyyMMddHHmmss");
-                string resultExt = Path.Combine(localAppResourcesCalib, dt+ type +  ".ext" );
-                string resultInt = Path.Combine(localAppResourcesCalib, dt+type+ ".int");
-                string resultSettings = Path.Combine(localAppResourcesCalib, dt + type + ".cs");
+                string resultExt = Path.Combine(backupFolder, dt+ serialTag +  ".ext" );
+                string resultInt = Path.Combine(backupFolder, dt+serialTag+ ".int");
+                string resultSettings = Path.Combine(backupFolder, dt + serialTag + ".cs");
 
                 File.WriteAllBytes(resultExt, data.ToByteArray());
-                Logger.I("GRPC backupped extCfg to " + resultExt + " " + type, nameof(BackupSettings));
+                Logger.I("GRPC backupped extCfg to " + resultExt + " " + serialTag, nameof(BackupSettings));
 
                 File.WriteAllBytes(resultInt, dataInt.ToByteArray());
-                Logger.I("GRPC backupped intCfg to " + resultInt + " " + type, nameof(BackupSettings));
+                Logger.I("GRPC backupped intCfg to " + resultInt + " " + serialTag, nameof(BackupSettings));
 
                 File.WriteAllBytes(resultSettings, countries.ToByteArray());
-                Logger.I("GRPC backupped cs to " + resultSettings + " " + type, nameof(BackupSettings));
+                Logger.I("GRPC backupped cs to " + resultSettings + " " + serialTag, nameof(BackupSettings));
 
                 // These three flags feed DataLostException: the first for an empty external serial
                 // or model, the second for empty calibration SP1, the third for empty country
                 // macro families.
-                bool clean = false;
-                bool clean2 = false;
-                bool clean3 = false;
+                bool extLost = false;
+                bool calibLost = false;
+                bool countriesLost = false;
                 if (string.IsNullOrWhiteSpace(data?.Serialnumber))
                 {
-                    Logger.E("DATA.LOSS " + type + ": extcfg.SN");
-                    clean = true;
+                    Logger.E("DATA.LOSS " + serialTag + ": extcfg.SN");
+                    extLost = true;
                 }
                 if (string.IsNullOrWhiteSpace(data?.Model))
                 {
-                    Logger.E("DATA.LOSS " + type + ": extcfg.MODEL");
-                    clean = true;
+                    Logger.E("DATA.LOSS " + serialTag + ": extcfg.MODEL");
+                    extLost = true;
                 }
 
                 // With null-conditional access, a missing Calib or SP1 yields null, which doesn't
@@ -330,14 +330,14 @@ namespace NormeLix.Utils
                 // MacroFamily below.
                 if (dataInt?.Calib?.SP1?.Count == 0)
                 {
-                    Logger.E("DATA.LOSS " + type + ": intcfg.SP1");
-                    clean2 = true;
+                    Logger.E("DATA.LOSS " + serialTag + ": intcfg.SP1");
+                    calibLost = true;
                 }
 
                 if (countries?.MacroFamily?.Count == 0)
                 {
-                    Logger.E("DATA.LOSS " + type + ": countrysettings");
-                    clean3 = true;
+                    Logger.E("DATA.LOSS " + serialTag + ": countrysettings");
+                    countriesLost = true;
                 }
 
                 await grpcChannel.ShutdownAsync();
@@ -345,9 +345,9 @@ namespace NormeLix.Utils
 
                 // This check runs after the files are written and the channel is shut down, so the
                 // backup files stay on disk even when data loss is reported.
-                if (clean3 || clean2 || clean)
+                if (countriesLost || calibLost || extLost)
                 {
-                    throw new DataLostException("DATA:", clean, clean2, clean3);
+                    throw new DataLostException("DATA:", extLost, calibLost, countriesLost);
                 }
                 return (true, resultExt, resultInt, false);
             }
@@ -359,7 +359,7 @@ namespace NormeLix.Utils
             }
             catch (Exception ex)
             {
-                Logger.E("GRPC backup error " + ip + " " + type, ex);
+                Logger.E("GRPC backup error " + ip + " " + serialTag, ex);
                 return (false, "", "", false);
             }
             finally
@@ -379,14 +379,14 @@ namespace NormeLix.Utils
         /// </summary>
         public static async Task<(bool valid, InternalConfig? internalCfg, ExternalConfig? externalCfg)> RestoreSettings(string pathNoExt, CancellationToken cancelToken)
         {
-            ExternalConfig? extonfig = null;
+            ExternalConfig? extConfig = null;
             InternalConfig? intCfg = null;
             try
             {
                 string pathExt = pathNoExt + ".ext";
                 if (File.Exists(pathExt))
                 {
-                    extonfig = ExternalConfig.Parser.ParseFrom(File.ReadAllBytes(pathExt));
+                    extConfig = ExternalConfig.Parser.ParseFrom(File.ReadAllBytes(pathExt));
                 }
             }
             catch
@@ -407,7 +407,7 @@ namespace NormeLix.Utils
                 return (false, null, null);
             }
 
-            return (true, intCfg, extonfig);
+            return (true, intCfg, extConfig);
         }
 
         /// <summary>
@@ -415,7 +415,7 @@ namespace NormeLix.Utils
         /// first matching on service name, then, only if that finds nothing, on description. Each
         /// matching adapter contributes the first entry of its IPAddress array.
         /// </summary>
-        private static List<string> GetCurrentRsdsdsNDISIPs()
+        private static List<string> GetCurrentRNDISIPs()
         {
             var result = new List<string>();
             using var interfaces = new ManagementClass("Win32_NetworkAdapterConfiguration");
@@ -516,7 +516,7 @@ namespace NormeLix.Utils
         /// unsigned integer. A kind that appears twice takes its later entry, and unknown kinds are
         /// ignored.
         /// </summary>
-        static SdkSysInfo SkdInfoVersionGet(ModelDetails details)
+        static SdkSysInfo SdkInfoVersionGet(ModelDetails details)
         {
             var info = new SdkSysInfo();
             foreach (var detail in details.List)
@@ -634,7 +634,7 @@ namespace NormeLix.Utils
                     req.Mode = 0;
                     // No deadline is passed here, so this call waits until it completes, fails or
                     // cancel is signalled.
-                    var r = await sdk.SdkPingGetAsync(req, null, null, cancel);
+                    await sdk.SdkPingGetAsync(req, null, null, cancel);
                    
                 }
                 else
