@@ -325,11 +325,11 @@ namespace NormeLix.ViewModels
                     return;
                 }
 
-                var loopers = Stopwatch.StartNew();
+                var connectStopwatch = Stopwatch.StartNew();
                 var count = 0;
                 Messages = Lang.T("SLG_CONNECTING_UPDATE_MODE");
                 ProgressIndeterminate = true;
-                while (loopers.ElapsedMilliseconds < 10000 && !_CancelToken.IsCancellationRequested)
+                while (connectStopwatch.ElapsedMilliseconds < 10000 && !_CancelToken.IsCancellationRequested)
                 {
                     count++;
                     using var socket = new ClientWebSocket();
@@ -500,8 +500,8 @@ namespace NormeLix.ViewModels
             ProgressIndeterminate = false;
             Progress = 10;
             using var ms = new System.IO.MemoryStream(Properties.Resources.j1fwupdate);
-            using var x = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Read);
-            foreach (var entry in x.Entries)
+            using var archive = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Read);
+            foreach (var entry in archive.Entries)
             {
                 if (Path.GetExtension(entry.FullName).ToUpperInvariant() == ".SWU")
                 {
@@ -627,7 +627,7 @@ namespace NormeLix.ViewModels
                 if (SetProperty(ref successShow, value))
                 {
                     OnPropertyChanged(nameof(WwwLoaded));
-                    OnPropertyChanged(nameof(SuccessShowOffline)); ;
+                    OnPropertyChanged(nameof(SuccessShowOffline));
                 }
             }
         }
@@ -684,24 +684,24 @@ namespace NormeLix.ViewModels
         }
         private int ssh_exec(string command)
         {
-            Logger.I($"Ssh[{u}@{_Ip}]: connecting...");
+            Logger.I($"Ssh[{sshUser}@{_Ip}]: connecting...");
             using (var client = new SshClient(new ConnectionInfo(_Ip, "root",
                   new Renci.SshNet.AuthenticationMethod[] {
-                    new Renci.SshNet.PasswordAuthenticationMethod(Utility.Log(u), Utility.Log(log))
+                    new Renci.SshNet.PasswordAuthenticationMethod(Utility.Log(sshUser), Utility.Log(sshPassword))
                   })))
             {
                 client.HostKeyReceived += (object? sender, Renci.SshNet.Common.HostKeyEventArgs e) =>
                 {
-                    Logger.I($"Ssh[{u}@{_Ip}]: trusting everything...");
+                    Logger.I($"Ssh[{sshUser}@{_Ip}]: trusting everything...");
                     e.CanTrust = true;
                 };
                 client.Connect();
 
-                Logger.I($"Ssh[{u}@{_Ip}]: connected");
+                Logger.I($"Ssh[{sshUser}@{_Ip}]: connected");
 
-                Logger.I($"Ssh[{u}@{_Ip}]: executing {command}...");
+                Logger.I($"Ssh[{sshUser}@{_Ip}]: executing {command}...");
                 SshCommand res = client.RunCommand(command);
-                Logger.I($"Ssh[{u}@{_Ip}]: executed {command}: {res.Result}");
+                Logger.I($"Ssh[{sshUser}@{_Ip}]: executed {command}: {res.Result}");
                 return res.ExitStatus ?? 0;
 
             }
@@ -709,55 +709,55 @@ namespace NormeLix.ViewModels
 
         private void ssh_copy(List<(byte[],string)> files)
         {
-            Logger.I($"Scp[{u}@{_Ip}]: connecting...");
+            Logger.I($"Scp[{sshUser}@{_Ip}]: connecting...");
             using (var client = new ScpClient(new ConnectionInfo(_Ip, "root",
                   new Renci.SshNet.AuthenticationMethod[] {
-                    new PasswordAuthenticationMethod(Utility.Log(u), Utility.Log(log)),
+                    new PasswordAuthenticationMethod(Utility.Log(sshUser), Utility.Log(sshPassword)),
                   })))
             {
                 client.HostKeyReceived += (object? sender, Renci.SshNet.Common.HostKeyEventArgs e) =>
                 {
-                    Logger.I($"Scp[{u}@{_Ip}]: trusting everything...");
+                    Logger.I($"Scp[{sshUser}@{_Ip}]: trusting everything...");
                     e.CanTrust = true;
                 };
                 client.Connect();
-                Logger.I($"Scp[{u}@{_Ip}]: connected");
+                Logger.I($"Scp[{sshUser}@{_Ip}]: connected");
                 foreach(var file in files)
                 {
-                    Logger.I($"Scp[{u}@{_Ip}]: uploading '{file.Item2}'...");
+                    Logger.I($"Scp[{sshUser}@{_Ip}]: uploading '{file.Item2}'...");
                     using (var fs = new MemoryStream(file.Item1))
                     {
                         client.Upload(fs, file.Item2);
-                        Logger.I($"Scp[{u}@{_Ip}]: upload OK '{file.Item2}'...");
+                        Logger.I($"Scp[{sshUser}@{_Ip}]: upload OK '{file.Item2}'...");
                     }
                 }
             }
-            Logger.I($"Scp[{u}@{_Ip}]: upload ALL OK ");
+            Logger.I($"Scp[{sshUser}@{_Ip}]: upload ALL OK ");
         }
 
         private string? ssh_download(string file)
         {
             try
             {
-                Logger.I($"Scp[{u}@{_Ip}]: connecting...");
+                Logger.I($"Scp[{sshUser}@{_Ip}]: connecting...");
                 using (var client = new ScpClient(new ConnectionInfo(_Ip, "root",
                     new Renci.SshNet.AuthenticationMethod[] {
-                    new PasswordAuthenticationMethod(Utility.Log(u), Utility.Log(log)),
+                    new PasswordAuthenticationMethod(Utility.Log(sshUser), Utility.Log(sshPassword)),
                     })))
                 {
                     client.HostKeyReceived += (object? sender, Renci.SshNet.Common.HostKeyEventArgs e) =>
                     {
-                        Logger.I($"Scp[{u}@{_Ip}]: trusting everything...");
+                        Logger.I($"Scp[{sshUser}@{_Ip}]: trusting everything...");
                         e.CanTrust = true;
                     };
                     client.Connect();
-                    Logger.I($"Scp[{u}@{_Ip}]: connected");
+                    Logger.I($"Scp[{sshUser}@{_Ip}]: connected");
 
-                    Logger.I($"Scp[{u}@{_Ip}]: downloading '{file}'...");
+                    Logger.I($"Scp[{sshUser}@{_Ip}]: downloading '{file}'...");
                     using (var fs = new MemoryStream())
                     {
                         client.Download(file, fs);
-                        Logger.I($"Scp[{u}@{_Ip}]: download OK '{file}'...");
+                        Logger.I($"Scp[{sshUser}@{_Ip}]: download OK '{file}'...");
                         var data = fs.ToArray();
                         return System.Text.Encoding.UTF8.GetString(data);
                     }
@@ -766,7 +766,7 @@ namespace NormeLix.ViewModels
             }
             catch (Exception ex)
             {
-                Logger.E(ex, $"Scp[{u}@{_Ip}]: downloading '{file}'...");
+                Logger.E(ex, $"Scp[{sshUser}@{_Ip}]: downloading '{file}'...");
                 return null;
             }
 
@@ -816,8 +816,8 @@ namespace NormeLix.ViewModels
         }
         AsyncRelayCommand? testCommand;
         object? lblUpdateSensor;
-        ulong[] u = new ulong[] { 0UL };
-        ulong[] log = new ulong[] { 0UL, 0UL };
+        ulong[] sshUser = new ulong[] { 0UL };
+        ulong[] sshPassword = new ulong[] { 0UL, 0UL };
 
         public IAsyncRelayCommand<string> StartSensorsCommand { get; }
 
