@@ -40,11 +40,10 @@ namespace NormeLix.Utils
             var control = this.FindName(controlName);
             if (control is Control ctrl)
             {
-                var focused = false;
-                var dispatchResult = this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
+                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () =>
                 {
                     System.Windows.Input.Keyboard.Focus(ctrl);
-                    focused = ctrl.Focus();
+                    ctrl.Focus();
                 });
             }
         }

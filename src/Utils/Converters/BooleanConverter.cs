@@ -21,7 +21,7 @@ public class BooleanConverter<T> : IValueConverter
         System.Globalization.CultureInfo culture)
     {
         // Null or non-bool input yields False.
-        return value is bool && (bool)value ? True : False;
+        return value is bool flag && flag ? True : False;
     }
 
     public virtual object ConvertBack(object value, Type targetType, object parameter,
@@ -29,7 +29,7 @@ public class BooleanConverter<T> : IValueConverter
     {
         // Returns true only when the value is a T equal to True; any other value gives false. For
         // BoolNegateConverter, ConvertBack(false) is true.
-        return value is T && EqualityComparer<T>.Default.Equals((T)value, True);
+        return value is T typed && EqualityComparer<T>.Default.Equals(typed, True);
     }
 }
 
